@@ -593,5 +593,49 @@ namespace TorveLin.Services
             }
             return list;
         }
+
+        /// <summary>
+        /// Returns the new schedule id. Times are kept as "HH:mm" text, as the table stores them.
+        /// </summary>
+        public int AddSchedule(string startTime, string endTime, int playlistId)
+        {
+            using var connection = new SqliteConnection(GetConnectionString());
+            connection.Open();
+
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = "INSERT INTO Schedules (StartTime, EndTime, PlaylistId) VALUES ($startTime, $endTime, $playlistId);";
+            cmd.Parameters.AddWithValue("$startTime", startTime);
+            cmd.Parameters.AddWithValue("$endTime", endTime);
+            cmd.Parameters.AddWithValue("$playlistId", playlistId);
+            cmd.ExecuteNonQuery();
+
+            cmd.CommandText = "SELECT last_insert_rowid();";
+            cmd.Parameters.Clear();
+            return Convert.ToInt32(cmd.ExecuteScalar());
+        }
+
+        public List<TorveLin.Models.Schedule> GetSchedules()
+        {
+            var list = new List<TorveLin.Models.Schedule>();
+            using var connection = new SqliteConnection(GetConnectionString());
+            connection.Open();
+
+            var cmd = connection.CreateCommand();
+            cmd.CommandText = "SELECT Id, StartTime, EndTime, PlaylistId, IsActive FROM Schedules ORDER BY StartTime;";
+
+            using var reader = cmd.ExecuteReader();
+            while (reader.Read())
+            {
+                list.Add(new TorveLin.Models.Schedule
+                {
+                    Id = reader.GetInt32(0),
+                    StartTime = reader.GetString(1),
+                    EndTime = reader.GetString(2),
+                    PlaylistId = reader.IsDBNull(3) ? (int?)null : reader.GetInt32(3),
+                    IsActive = reader.IsDBNull(4) || reader.GetInt64(4) != 0
+                });
+            }
+            return list;
+        }
     }
 }

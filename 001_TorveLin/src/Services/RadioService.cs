@@ -151,10 +151,13 @@ public class RadioService : IDisposable
             foreach (var line in lines)
             {
                 var value = line.Trim();
-                // Skips comment lines, section headers like "[playlist]", and any line containing
-                // '='.
+                // A .pls entry "File1=http://..." gives the URL after its '='.
+                var plsEntry = System.Text.RegularExpressions.Regex.Match(value, @"^File\d+=(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (plsEntry.Success) value = plsEntry.Groups[1].Value.Trim();
+                // Skips comment lines, section headers like "[playlist]", and any other line
+                // containing '='.
                 if (value.Length == 0 || value.StartsWith("#")
-                    || value.StartsWith("[") || value.Contains("="))
+                    || value.StartsWith("[") || (value.Contains("=") && !plsEntry.Success))
                     continue;
                 if (Uri.TryCreate(value, UriKind.Absolute, out var absolute))
                     return absolute.ToString();

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Linq;
 using System.Timers;
 using TorveLin.Models;
 
@@ -44,8 +46,33 @@ namespace TorveLin.Services
             CheckSchedule();
         }
 
+        /// <summary>
+        /// Plays the playlist of the first active schedule whose window holds the current time
+        /// (start inclusive, end exclusive; an end earlier than the start runs past midnight), and
+        /// stops the player when no window holds any more.
+        /// </summary>
         private void CheckSchedule()
         {
+            var now = DateTime.Now.TimeOfDay;
+            var active = _dbManager.GetSchedules().FirstOrDefault(s => s.IsActive && s.PlaylistId.HasValue && IsInWindow(s, now));
+            if (active != null && active.Id != _currentScheduleId)
+            {
+                _audioPlayer.Play(_dbManager.GetSongs(active.PlaylistId).Select(song => song.FilePath));
+                _currentScheduleId = active.Id;
+            }
+            else if (active == null && _currentScheduleId != -1)
+            {
+                _audioPlayer.Stop();
+                _currentScheduleId = -1;
+            }
+        }
+
+        private static bool IsInWindow(Schedule schedule, TimeSpan now)
+        {
+            if (!TimeSpan.TryParseExact(schedule.StartTime, @"hh\:mm", CultureInfo.InvariantCulture, out var start)
+                || !TimeSpan.TryParseExact(schedule.EndTime, @"hh\:mm", CultureInfo.InvariantCulture, out var end))
+                return false;
+            return start <= end ? now >= start && now < end : now >= start || now < end;
         }
 
         public void Dispose()

@@ -123,3 +123,45 @@ public sealed class AppDashboardState
     public bool IsDeleted { get; set; }
     public bool PendingSync { get; set; }
 }
+
+public sealed class MelrerexLicense
+{
+    public string Status { get; set; } = "";
+    public DateTimeOffset EndDate { get; set; }
+    public List<string> DeviceIds { get; set; } = new();
+}
+
+public sealed class LicensePackage
+{
+    public string PackageId { get; set; } = "";
+    public string PackageName { get; set; } = "";
+    public List<string> AllowedAppFamilies { get; set; } = new();
+    public List<string> AllowedApps { get; set; } = new();
+    public int DeviceLimit { get; set; }
+    public int UserLimit { get; set; }
+}
+
+public sealed class AdCampaign
+{
+    public string Title { get; set; } = "";
+    public string Message { get; set; } = "";
+    public bool IsActive { get; set; } = true;
+    public List<string> TargetAppFamilies { get; set; } = new();
+    public List<string> TargetPackages { get; set; } = new();
+}
+
+public sealed class AppDashboardItem
+{
+    public string AppId { get; set; } = "";
+    public string AppFamilyId { get; set; } = "";
+    public string DisplayName { get; set; } = "";
+    public string ExecutableName { get; set; } = "";
+    public string? Version { get; set; }
+    public string Status { get; set; } = "";
+    public bool IsActive { get; set; }
+    public bool IsDeleted { get; set; }
+    public bool PendingSync { get; set; }
+    public string? DownloadUrl { get; set; }
+    public string CurrentPath { get; set; } = "";
+    public string ShortHash { get; set; } = "";
+}
