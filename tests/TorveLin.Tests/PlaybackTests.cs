@@ -7,14 +7,16 @@ namespace TorveLin.Tests;
 public class PlaybackTests
 {
     [Fact]
-    public async Task RadioPlaysAPlsStationThenAnother()
+    public async Task RadioPlaysPlaylistStationsThenAnother()
     {
         var tone = File.ReadAllBytes(TestSupport.WriteTone(10));
         var url = "";
         using var server = new LocalHttpServer((path, _) => path switch
         {
             "/station.pls" => (200, Encoding.ASCII.GetBytes($"[playlist]\nNumberOfEntries=1\nFile1={url}tone.wav?kbps=128\nTitle1=Test\n")),
-            "/tone.wav" or "/playlist/tone.wav" => (200, tone),
+            "/station.asx" => (200, Encoding.ASCII.GetBytes($"<asx version=\"3.0\">\n<entry>\n<title>Test</title><REF HREF=\"{url}a.wav\"/>\n</entry>\n</asx>\n")),
+            "/station.m3u" => (200, Encoding.ASCII.GetBytes("#EXTM3U\n/b.wav\n")),
+            "/tone.wav" or "/playlist/tone.wav" or "/a.wav" or "/b.wav" => (200, tone),
             _ => (404, [])
         });
         url = server.Url;
@@ -26,6 +28,13 @@ public class PlaybackTests
         Assert.True(radio.IsPlaying);
         await TestSupport.WaitUntil(() => radio.CurrentLevel > 0);
         Assert.Contains("/tone.wav", server.Requests);
+
+        foreach (var (playlist, stream) in new[] { ("station.asx", "/a.wav"), ("station.m3u", "/b.wav") })
+        {
+            await radio.PlayAsync(new RadioStation { Name = playlist, StreamUrl = server.Url + playlist });
+            await TestSupport.WaitUntil(() => radio.CurrentLevel > 0 && radio.IsPlaying);
+            Assert.Contains(stream, server.Requests);
+        }
 
         var second = new RadioStation { Name = "Ffmpeg", StreamUrl = server.Url + "playlist/tone.wav" };
         await radio.PlayAsync(second);

@@ -151,15 +151,17 @@ public class RadioService : IDisposable
             foreach (var line in lines)
             {
                 var value = line.Trim();
-                // A .pls entry "File1=http://..." gives the URL after its '='.
-                var plsEntry = System.Text.RegularExpressions.Regex.Match(value, @"^File\d+=(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                if (plsEntry.Success) value = plsEntry.Groups[1].Value.Trim();
-                // Skips comment lines, section headers like "[playlist]", and any other line
-                // containing '='.
-                if (value.Length == 0 || value.StartsWith("#")
-                    || value.StartsWith("[") || (value.Contains("=") && !plsEntry.Success))
+                // A .pls entry "File1=http://..." gives the URL after its '=', and an .asx
+                // <ref href="..."> gives its href.
+                var entry = System.Text.RegularExpressions.Regex.Match(value, @"^File\d+=(.+)$|<ref\s+href\s*=\s*[""']([^""']+)[""']", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                if (entry.Success) value = entry.Groups[entry.Groups[1].Success ? 1 : 2].Value.Trim();
+                // Skips comment lines, section headers like "[playlist]", other tag lines, and any
+                // other line containing '='.
+                if (value.Length == 0 || value.StartsWith("#") || value.StartsWith("[")
+                    || ((value.StartsWith("<") || value.Contains("=")) && !entry.Success))
                     continue;
-                if (Uri.TryCreate(value, UriKind.Absolute, out var absolute))
+                // A bare path such as "/b.aac" is not absolute on any system.
+                if (!value.StartsWith("/") && Uri.TryCreate(value, UriKind.Absolute, out var absolute))
                     return absolute.ToString();
                 // Entries that are not absolute are resolved against the playlist's own URL.
                 if (Uri.TryCreate(baseUri, value, out var relative))
