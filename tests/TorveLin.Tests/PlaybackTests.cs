@@ -47,6 +47,37 @@ public class PlaybackTests
     }
 
     [Fact]
+    public async Task RadioPlaysNothingForACallThatIsOvertaken()
+    {
+        var tone = File.ReadAllBytes(TestSupport.WriteTone(10));
+        var gate = new SemaphoreSlim(0);
+        using var server = new LocalHttpServer((path, _) =>
+        {
+            if (path.StartsWith("/slow")) gate.Wait();
+            return path == "/slow.m3u" ? (200, Encoding.ASCII.GetBytes("late.wav\n")) : (200, tone);
+        });
+        using var radio = new RadioService();
+
+        // Another station is chosen while the first one's playlist is still downloading.
+        var first = radio.PlayAsync(new RadioStation { Name = "Yavaş", StreamUrl = server.Url + "slow.m3u" });
+        await TestSupport.WaitUntil(() => server.Requests.Contains("/slow.m3u"));
+        var chosen = new RadioStation { Name = "Hızlı", StreamUrl = server.Url + "fast.wav" };
+        await radio.PlayAsync(chosen);
+        gate.Release();
+        await first;
+        Assert.Same(chosen, radio.CurrentStation);
+        Assert.DoesNotContain("/late.wav", server.Requests);
+
+        // The radio is stopped while a stream is still opening.
+        var opening = radio.PlayAsync(new RadioStation { Name = "Yavaş", StreamUrl = server.Url + "slow.wav" });
+        await TestSupport.WaitUntil(() => server.Requests.Contains("/slow.wav"));
+        radio.Stop();
+        gate.Release();
+        await opening;
+        Assert.Equal((null, false), (radio.CurrentStation, radio.IsPlaying));
+    }
+
+    [Fact]
     public async Task PlayerPlaysFilesInTurnUntilStopped()
     {
         var first = TestSupport.WriteTone(0.4);

@@ -81,6 +81,8 @@ public class SdkTests
         Assert.Equal("pro", MelrerexNaming.DetectVariant("ZipPro.exe", "/apps"));
         Assert.Equal("free", MelrerexNaming.DetectVariant("ZipLite.exe", "/apps"));
         Assert.Equal("stable", MelrerexNaming.DetectVariant("Zip.exe", "/apps"));
+        Assert.Equal("stable", MelrerexNaming.DetectVariant("Zip.exe", @"C:\Program Files\Zip"));
+        Assert.Equal("stable", MelrerexNaming.DetectVariant("Zip.exe", "/home/ali/Folder"));
     }
 
     [Fact]

@@ -10,14 +10,21 @@ public class YoutubeTests
     public async Task DownloadAudioAsyncMakesAnMp3ThroughYtDlp()
     {
         var clip = File.ReadAllBytes(TestSupport.WriteTone(1));
+        var other = File.ReadAllBytes(TestSupport.WriteTone(2));
         var name = "clip" + Guid.NewGuid().ToString("N")[..8];
-        using var server = new LocalHttpServer((path, _) => path == $"/{name}.wav" ? (200, clip) : (404, Encoding.ASCII.GetBytes("yok")));
+        using var server = new LocalHttpServer((path, _) => path == $"/{name}.wav" ? (200, clip) : path == "/other.wav" ? (200, other) : (404, Encoding.ASCII.GetBytes("yok")));
         using var youtube = new YoutubeService();
 
         var file = await youtube.DownloadAudioAsync($"{server.Url}{name}.wav");
-        Assert.Equal(Path.Combine(AppContext.BaseDirectory, "YouTubeCache", name + ".mp3"), file);
+        Assert.Equal(youtube.GetCachedAudioFilePath($"{server.Url}{name}.wav"), file);
         Assert.True(new FileInfo(file).Length > 1000);
-        Assert.Equal((name, file), (youtube.CurrentStream?.Title, youtube.CurrentStream?.FilePath));
+        Assert.Equal((Path.GetFileNameWithoutExtension(file), file), (youtube.CurrentStream?.Title, youtube.CurrentStream?.FilePath));
+
+        // A URL without a YouTube id that was downloaded before gets its own file back, not the
+        // newest one in the cache.
+        var otherFile = await youtube.DownloadAudioAsync(server.Url + "other.wav");
+        Assert.NotEqual(file, otherFile);
+        Assert.Equal(file, await youtube.DownloadAudioAsync($"{server.Url}{name}.wav"));
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => youtube.DownloadAudioAsync(server.Url + "missing.wav"));
         Assert.StartsWith("yt-dlp hatası: ", error.Message);

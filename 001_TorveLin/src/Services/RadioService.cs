@@ -29,6 +29,8 @@ public class RadioService : IDisposable
     private RawSourceWaveStream? _ffmpegStream;
     private MeteringSampleProvider? _meter;
     private Process? _ffmpegProcess;
+    // Stop increments it, so a PlayAsync that sees a different value has been replaced or stopped.
+    private int _playGeneration;
 
     private static readonly WaveFormat FfmpegPcmFormat = new(44100, 16, 2);
 
@@ -44,15 +46,18 @@ public class RadioService : IDisposable
 
     /// <summary>
     /// Stop runs first, so the old output and any ffmpeg child are released before a new stream
-    /// opens. It also clears CurrentStation, which is why that is set again right after.
+    /// opens. It also clears CurrentStation, which is why that is set again right after. A call
+    /// that a later Stop or PlayAsync overtakes while it resolves or opens its stream plays nothing.
     /// </summary>
     public async Task PlayAsync(RadioStation station)
     {
         Stop();
+        var generation = _playGeneration;
         CurrentStation = station;
         // The playlist is resolved before the decoder is chosen, because ShouldPreferFfmpeg
         // inspects the resolved URL rather than the catalogue entry.
         var resolved = await ResolvePlaylistUrlAsync(station.StreamUrl);
+        if (generation != _playGeneration) return;
         // When ffmpeg.exe is present, URLs containing ".m3u8", ".aac" or "playlist" go straight to
         // ffmpeg and skip Media Foundation.
         if (IsFfmpegAvailable && ShouldPreferFfmpeg(resolved))
@@ -65,10 +70,11 @@ public class RadioService : IDisposable
         {
             // The MediaFoundationReader constructor opens the network stream synchronously, so it
             // runs off the caller's thread.
-            await Task.Run(() => PlayWithMediaFoundation(resolved));
+            await Task.Run(() => PlayWithMediaFoundation(resolved, generation));
         }
         catch when (IsFfmpegAvailable)
         {
+            if (generation != _playGeneration) return;
             // The fallback only happens when ffmpeg exists; otherwise the Media Foundation
             // exception reaches the caller. Stop clears CurrentStation, so it is restored before
             // the retry.
@@ -78,9 +84,12 @@ public class RadioService : IDisposable
         }
     }
 
-    private void PlayWithMediaFoundation(string streamUrl)
+    private void PlayWithMediaFoundation(string streamUrl, int generation)
     {
-        _reader = new MediaFoundationReader(streamUrl);
+        var reader = new MediaFoundationReader(streamUrl);
+        // A Stop or another PlayAsync during the open leaves this reader unused.
+        if (generation != _playGeneration) { reader.Dispose(); return; }
+        _reader = reader;
         var sample = _reader.ToSampleProvider();
         // Meter notifications fire every SampleRate / 30 samples. For example, at 44100 Hz that is
         // 1470 samples, about 30 level updates per second.
@@ -155,10 +164,10 @@ public class RadioService : IDisposable
                 // <ref href="..."> gives its href.
                 var entry = System.Text.RegularExpressions.Regex.Match(value, @"^File\d+=(.+)$|<ref\s+href\s*=\s*[""']([^""']+)[""']", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                 if (entry.Success) value = entry.Groups[entry.Groups[1].Success ? 1 : 2].Value.Trim();
-                // Skips comment lines, section headers like "[playlist]", other tag lines, and any
-                // other line containing '='.
+                // Skips comment lines, section headers like "[playlist]", other tag lines, and other
+                // key=value lines such as "Title1=..." (a URL's query may hold '=').
                 if (value.Length == 0 || value.StartsWith("#") || value.StartsWith("[")
-                    || ((value.StartsWith("<") || value.Contains("=")) && !entry.Success))
+                    || ((value.StartsWith("<") || System.Text.RegularExpressions.Regex.IsMatch(value, @"^\w+=")) && !entry.Success))
                     continue;
                 // A bare path such as "/b.aac" is not absolute on any system.
                 if (!value.StartsWith("/") && Uri.TryCreate(value, UriKind.Absolute, out var absolute))
@@ -207,6 +216,7 @@ public class RadioService : IDisposable
     /// </summary>
     public void Stop()
     {
+        Interlocked.Increment(ref _playGeneration);
         _waveOut?.Stop();
         _waveOut?.Dispose();
         _waveOut = null;

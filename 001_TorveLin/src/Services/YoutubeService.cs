@@ -63,9 +63,9 @@ public class YoutubeService : IDisposable
         if (!IsYtDlpAvailable || !IsFfmpegAvailable)
             throw new InvalidOperationException(GetInstallationHint());
 
-        // Files are named by video id, which matches GetCacheFileName for URLs whose id can be
-        // parsed, so later lookups find them.
-        var outputTemplate = Path.Combine(_cacheFolder, "%(id)s.%(ext)s");
+        // Files are named as GetCacheFileName names them (the video id, else the URL's hash), so
+        // later lookups find them and each URL keeps its own cached file.
+        var outputTemplate = Path.ChangeExtension(GetCachedAudioFilePath(url), ".%(ext)s");
 
         var psi = new ProcessStartInfo
         {
@@ -103,8 +103,8 @@ public class YoutubeService : IDisposable
             throw new InvalidOperationException("yt-dlp hatası: " + error);
         }
 
-        // If the expected id-named file is absent, for example when the id could not be parsed,
-        // the most recently written MP3 in the cache is used instead.
+        // If the expected file is absent although yt-dlp succeeded, the most recently written MP3
+        // in the cache is used instead.
         var filePath = GetCachedAudioFilePath(url);
         if (!File.Exists(filePath))
         {

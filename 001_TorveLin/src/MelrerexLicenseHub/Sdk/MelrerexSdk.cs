@@ -125,12 +125,16 @@ public static class MelrerexNaming
 
     public static string DetectVariant(string fileName, string? directory)
     {
-        var text = $"{fileName} {directory}".ToLowerInvariant();
-        if (text.Contains("beta")) return "beta";
-        if (text.Contains("final")) return "final";
-        if (text.Contains("archive") || text.Contains("old") || text.Contains("backup")) return "archive";
-        if (text.Contains("pro")) return "pro";
-        if (text.Contains("free") || text.Contains("lite")) return "free";
+        // The file name may carry a marker anywhere ("ZipPro.exe"); the directory counts only by
+        // whole words, so "Program Files" or "Folder" mark no variant.
+        var text = fileName.ToLowerInvariant();
+        var words = System.Text.RegularExpressions.Regex.Split((directory ?? "").ToLowerInvariant(), @"[^\p{L}\p{Nd}]+");
+        bool Has(string marker) => text.Contains(marker) || words.Contains(marker);
+        if (Has("beta")) return "beta";
+        if (Has("final")) return "final";
+        if (Has("archive") || Has("old") || Has("backup")) return "archive";
+        if (Has("pro")) return "pro";
+        if (Has("free") || Has("lite")) return "free";
         return "stable";
     }
 
@@ -199,8 +203,9 @@ public static class DeviceIdentityReader
                 CreateNoWindow = true
             };
             using var p = Process.Start(psi);
-            var value = p?.StandardOutput.ReadToEnd();
-            p?.WaitForExit(1500);
+            // Reading in the background lets WaitForExit's 1500 ms limit apply to a stalled shell.
+            var read = p?.StandardOutput.ReadToEndAsync();
+            var value = p?.WaitForExit(1500) == true ? read?.Result : null;
             return string.IsNullOrWhiteSpace(value) ? null : value.Trim();
         }
         catch

@@ -151,6 +151,7 @@ public sealed class MelrerexLicenseHubService
 
     public async Task<string> SyncAppsWithMainSiteAsync(Uri mainSiteUri, CancellationToken cancellationToken = default)
     {
+        var loadedAt = DateTimeOffset.UtcNow;
         var apps = LoadApps();
         var request = new
         {
@@ -170,12 +171,12 @@ public sealed class MelrerexLicenseHubService
         response.EnsureSuccessStatusCode();
 
         // Reload state after the POST rather than reuse the copy read by LoadApps, so toggles
-        // saved meanwhile are kept; every entry is then cleared, including ones changed during the
-        // request.
+        // saved meanwhile are kept; only entries not changed since LoadApps are cleared, so a
+        // change made during the request stays pending.
         var states = LoadAppStates();
         foreach (var key in states.Keys.ToList())
         {
-            states[key].PendingSync = false;
+            if (states[key].UpdatedAt <= loadedAt) states[key].PendingSync = false;
         }
 
         SaveAppStates(states);
