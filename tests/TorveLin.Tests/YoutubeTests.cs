@@ -14,9 +14,10 @@ public class YoutubeTests
         var name = "clip" + Guid.NewGuid().ToString("N")[..8];
         using var server = new LocalHttpServer((path, _) => path == $"/{name}.wav" ? (200, clip) : path == "/other.wav" ? (200, other) : (404, Encoding.ASCII.GetBytes("yok")));
         using var youtube = new YoutubeService();
+        var url = $"{server.Url}{name}.wav";
 
-        var file = await youtube.DownloadAudioAsync($"{server.Url}{name}.wav");
-        Assert.Equal(youtube.GetCachedAudioFilePath($"{server.Url}{name}.wav"), file);
+        var file = await youtube.DownloadAudioAsync(url);
+        Assert.Equal(youtube.GetCachedAudioFilePath(url), file);
         Assert.True(new FileInfo(file).Length > 1000);
         Assert.Equal((Path.GetFileNameWithoutExtension(file), file), (youtube.CurrentStream?.Title, youtube.CurrentStream?.FilePath));
 
@@ -24,7 +25,7 @@ public class YoutubeTests
         // newest one in the cache.
         var otherFile = await youtube.DownloadAudioAsync(server.Url + "other.wav");
         Assert.NotEqual(file, otherFile);
-        Assert.Equal(file, await youtube.DownloadAudioAsync($"{server.Url}{name}.wav"));
+        Assert.Equal(file, await youtube.DownloadAudioAsync(url));
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => youtube.DownloadAudioAsync(server.Url + "missing.wav"));
         Assert.StartsWith("yt-dlp hatası: ", error.Message);
