@@ -123,7 +123,7 @@ public static class Program
             Boşluk içeren değerleri "çift tırnak" içine alın.
             """;
 
-        public async Task RunAsync(string command, List<string> a)
+        public async Task RunAsync(string command, List<string> args)
         {
             switch (command)
             {
@@ -154,7 +154,7 @@ public static class Program
                         Console.WriteLine($"{i + 1}. {radio.Stations[i]}");
                     break;
                 case "radio":
-                    var station = int.TryParse(Arg(a, 0), out var no) ? radio.Stations[Index(no, radio.Stations.Count)] : new RadioStation { Name = a[0], StreamUrl = a[0], Category = "" };
+                    var station = int.TryParse(Arg(args, 0), out var no) ? radio.Stations[Index(no, radio.Stations.Count)] : new RadioStation { Name = args[0], StreamUrl = args[0], Category = "" };
                     player.Stop();
                     await radio.PlayAsync(station);
                     Console.WriteLine($"Çalıyor: {station}");
@@ -164,30 +164,30 @@ public static class Program
                         Console.WriteLine($"{i + 1}. {youtube.Presets[i]}");
                     break;
                 case "yt":
-                    var url = int.TryParse(Arg(a, 0), out var preset) ? youtube.Presets[Index(preset, youtube.Presets.Count)].Url : a[0];
+                    var url = int.TryParse(Arg(args, 0), out var preset) ? youtube.Presets[Index(preset, youtube.Presets.Count)].Url : args[0];
                     var file = await youtube.DownloadAudioAsync(url);
                     radio.Stop();
                     player.Play([file]);
                     Console.WriteLine($"Çalıyor: {file}");
                     break;
                 case "songs":
-                    foreach (var song in db.GetSongs(a.Count > 0 ? Int(a, 0) : null))
+                    foreach (var song in db.GetSongs(args.Count > 0 ? Int(args, 0) : null))
                         Console.WriteLine($"{song.Id}. {song.Artist} - {song.Title} | liste: {song.PlaylistId?.ToString() ?? "-"} | {song.FilePath}");
                     break;
                 case "song-add":
-                    Console.WriteLine($"Şarkı eklendi: {db.AddSong(Arg(a, 0), Arg(a, 1), Arg(a, 2), a.Count > 3 ? Int(a, 3) : null)}");
+                    Console.WriteLine($"Şarkı eklendi: {db.AddSong(Arg(args, 0), Arg(args, 1), Arg(args, 2), args.Count > 3 ? Int(args, 3) : null)}");
                     break;
                 case "song-delete":
-                    db.DeleteSong(Int(a, 0));
+                    db.DeleteSong(Int(args, 0));
                     Console.WriteLine("Şarkı silindi.");
                     break;
                 case "song-unlist":
-                    db.RemoveSongFromPlaylist(Int(a, 0));
+                    db.RemoveSongFromPlaylist(Int(args, 0));
                     Console.WriteLine("Şarkı listeden çıkarıldı.");
                     break;
                 case "download":
-                    if (a.Count == 0 || a.Count % 3 != 0) throw new ArgumentException("Her şarkı için <url> <başlık> <sanatçı> verin.");
-                    var songs = a.Chunk(3).Select(s => (s[0], s[1], s[2])).ToList();
+                    if (args.Count == 0 || args.Count % 3 != 0) throw new ArgumentException("Her şarkı için <url> <başlık> <sanatçı> verin.");
+                    var songs = args.Chunk(3).Select(s => (s[0], s[1], s[2])).ToList();
                     var cache = Directory.CreateDirectory(Path.Combine(db.GetAppFolder(), "SongCache")).FullName;
                     Console.WriteLine($"{await db.DownloadAndAddSongsAsync(songs, cache)}/{songs.Count} şarkı eklendi.");
                     break;
@@ -196,14 +196,14 @@ public static class Program
                         Console.WriteLine($"{list.Id}. {list}");
                     break;
                 case "playlist-add":
-                    Console.WriteLine($"Çalma listesi eklendi: {db.AddPlaylist(Arg(a, 0), a.Count > 1 ? Int(a, 1) : null)}");
+                    Console.WriteLine($"Çalma listesi eklendi: {db.AddPlaylist(Arg(args, 0), args.Count > 1 ? Int(args, 1) : null)}");
                     break;
                 case "playlist-delete":
-                    db.DeletePlaylist(Int(a, 0), keepSongs: !a.Contains("--songs"));
+                    db.DeletePlaylist(Int(args, 0), keepSongs: !args.Contains("--songs"));
                     Console.WriteLine("Çalma listesi silindi.");
                     break;
                 case "playlist-play":
-                    var files = db.GetSongs(Int(a, 0)).Select(s => s.FilePath).ToList();
+                    var files = db.GetSongs(Int(args, 0)).Select(s => s.FilePath).ToList();
                     if (files.Count == 0) throw new InvalidOperationException("Çalma listesi boş.");
                     radio.Stop();
                     player.Play(files);
@@ -214,8 +214,8 @@ public static class Program
                         Console.WriteLine($"{s.Id}. {s.StartTime}-{s.EndTime} | liste: {s.PlaylistId} | {(s.IsActive ? "aktif" : "pasif")}");
                     break;
                 case "schedule-add":
-                    if (!a.Take(2).All(t => Regex.IsMatch(t, @"^([01]\d|2[0-3]):[0-5]\d$")) || a.Count < 3) throw new ArgumentException("Saatler SS:dd biçiminde olmalı.");
-                    Console.WriteLine($"Zamanlama eklendi: {db.AddSchedule(a[0], a[1], Int(a, 2))}");
+                    if (!args.Take(2).All(t => Regex.IsMatch(t, @"^([01]\d|2[0-3]):[0-5]\d$")) || args.Count < 3) throw new ArgumentException("Saatler SS:dd biçiminde olmalı.");
+                    Console.WriteLine($"Zamanlama eklendi: {db.AddSchedule(args[0], args[1], Int(args, 2))}");
                     break;
                 case "apps":
                     var apps = hub.LoadApps();
@@ -225,12 +225,12 @@ public static class Program
                     break;
                 case "app-on":
                 case "app-off":
-                    hub.SetAppActive(Arg(a, 0), command == "app-on");
-                    Console.WriteLine($"{a[0]}: {(command == "app-on" ? "aktif" : "pasif")}");
+                    hub.SetAppActive(Arg(args, 0), command == "app-on");
+                    Console.WriteLine($"{args[0]}: {(command == "app-on" ? "aktif" : "pasif")}");
                     break;
                 case "app-delete":
-                    hub.MarkAppDeleted(Arg(a, 0));
-                    Console.WriteLine($"{a[0]}: silindi");
+                    hub.MarkAppDeleted(Arg(args, 0));
+                    Console.WriteLine($"{args[0]}: silindi");
                     break;
                 case "families":
                     foreach (var family in hub.BuildFamilies(hub.LoadCurrentInventory()))
@@ -246,18 +246,18 @@ public static class Program
                     Console.WriteLine("API: " + string.Join(", ", hub.GetApiEndpoints()));
                     break;
                 case "sync":
-                    Console.WriteLine(await hub.SyncAppsWithMainSiteAsync(new Uri(Arg(a, 0))));
+                    Console.WriteLine(await hub.SyncAppsWithMainSiteAsync(new Uri(Arg(args, 0))));
                     break;
                 case "check":
-                    var client = new MelrerexCoreClient(new MelrerexCoreOptions { ApiBaseUri = new Uri(Arg(a, 0)) });
-                    var result = await client.InitializeAsync(Arg(a, 1), a.ElementAtOrDefault(2));
+                    var client = new MelrerexCoreClient(new MelrerexCoreOptions { ApiBaseUri = new Uri(Arg(args, 0)) });
+                    var result = await client.InitializeAsync(Arg(args, 1), args.ElementAtOrDefault(2));
                     Console.WriteLine($"İzin: {(result.Allowed ? "evet" : "hayır")} | Kod: {result.Code} | {result.Message}");
                     Console.WriteLine($"Yenileme: {result.RequiresRenewal} | Güncelleme: {result.RequiresUpdate} | Uzaktan kapatma: {result.RemoteKilled}");
                     break;
                 case "ads":
                     var exe = MelrerexCoreClient.IdentifyCurrentExecutable(Environment.ProcessPath ?? Assembly.GetEntryAssembly()?.Location ?? "");
-                    var ads = await new MelrerexAdClient(new Uri(Arg(a, 0))).GetAdsAsync(exe.AppId, exe.AppFamilyId, Arg(a, 1), a.ElementAtOrDefault(2), MelrerexLicense.GetDeviceId());
-                    var shown = ads.Where(ad => MelrerexAdClient.IsTargeted(ad, exe.AppFamilyId, a[1])).ToList();
+                    var ads = await new MelrerexAdClient(new Uri(Arg(args, 0))).GetAdsAsync(exe.AppId, exe.AppFamilyId, Arg(args, 1), args.ElementAtOrDefault(2), MelrerexLicense.GetDeviceId());
+                    var shown = ads.Where(ad => MelrerexAdClient.IsTargeted(ad, exe.AppFamilyId, args[1])).ToList();
                     if (shown.Count == 0) Console.WriteLine("Gösterilecek reklam yok.");
                     foreach (var ad in shown)
                         Console.WriteLine($"{ad.Title}: {ad.Message}");
@@ -268,11 +268,11 @@ public static class Program
             }
         }
 
-        private static string Arg(List<string> a, int i) =>
-            i < a.Count ? a[i] : throw new ArgumentException("Eksik argüman; kullanım için 'help' yazın.");
+        private static string Arg(List<string> args, int i) =>
+            i < args.Count ? args[i] : throw new ArgumentException("Eksik argüman; kullanım için 'help' yazın.");
 
-        private static int Int(List<string> a, int i) =>
-            int.TryParse(Arg(a, i), out var value) ? value : throw new ArgumentException($"Sayı bekleniyor: {a[i]}");
+        private static int Int(List<string> args, int i) =>
+            int.TryParse(Arg(args, i), out var value) ? value : throw new ArgumentException($"Sayı bekleniyor: {args[i]}");
 
         private static int Index(int no, int count) =>
             no >= 1 && no <= count ? no - 1 : throw new ArgumentException($"1 ile {count} arasında bir numara verin.");

@@ -489,7 +489,7 @@ namespace TorveLin.Services
             var cmd = connection.CreateCommand();
             cmd.CommandText = "INSERT INTO Playlists (Name, ProfileId) VALUES ($name, $profileId);";
             cmd.Parameters.AddWithValue("$name", name);
-            cmd.Parameters.AddWithValue("$profileId", profileId.HasValue ? (object)profileId.Value : (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$profileId", profileId.HasValue ? (object)profileId.Value : DBNull.Value);
             cmd.ExecuteNonQuery();
 
             cmd.CommandText = "SELECT last_insert_rowid();";
@@ -588,7 +588,7 @@ namespace TorveLin.Services
                     Title = reader[1]?.ToString() ?? "",
                     Artist = reader[2]?.ToString() ?? "",
                     FilePath = reader[3]?.ToString() ?? "",
-                    PlaylistId = reader.IsDBNull(4) ? (int?)null : reader.GetInt32(4)
+                    PlaylistId = reader.IsDBNull(4) ? null : reader.GetInt32(4)
                 });
             }
             return list;
@@ -631,7 +631,7 @@ namespace TorveLin.Services
                     Id = reader.GetInt32(0),
                     StartTime = reader.GetString(1),
                     EndTime = reader.GetString(2),
-                    PlaylistId = reader.IsDBNull(3) ? (int?)null : reader.GetInt32(3),
+                    PlaylistId = reader.IsDBNull(3) ? null : reader.GetInt32(3),
                     IsActive = reader.IsDBNull(4) || reader.GetInt64(4) != 0
                 });
             }

@@ -98,10 +98,7 @@ public class YoutubeService : IDisposable
         await process.WaitForExitAsync();
 
         if (process.ExitCode != 0)
-        {
-            var error = errorTask.Result;
-            throw new InvalidOperationException("yt-dlp hatası: " + error);
-        }
+            throw new InvalidOperationException("yt-dlp hatası: " + errorTask.Result);
 
         // If the expected file is absent although yt-dlp succeeded, the most recently written MP3
         // in the cache is used instead.
