@@ -65,7 +65,8 @@ public class YoutubeService : IDisposable
 
         // Files are named as GetCacheFileName names them (the video id, else the URL's hash), so
         // later lookups find them and each URL keeps its own cached file.
-        var outputTemplate = Path.ChangeExtension(GetCachedAudioFilePath(url), ".%(ext)s");
+        var filePath = GetCachedAudioFilePath(url);
+        var outputTemplate = Path.ChangeExtension(filePath, ".%(ext)s");
 
         var psi = new ProcessStartInfo
         {
@@ -102,7 +103,6 @@ public class YoutubeService : IDisposable
 
         // If the expected file is absent although yt-dlp succeeded, the most recently written MP3
         // in the cache is used instead.
-        var filePath = GetCachedAudioFilePath(url);
         if (!File.Exists(filePath))
         {
             var latest = Directory.GetFiles(_cacheFolder, "*.mp3", SearchOption.TopDirectoryOnly)
